@@ -184,7 +184,7 @@ namespace StatsBoxscores
                 // Count() check. The document itself is parsed only once. A game-schedule missing
                 // a date or time attribute makes the int cast throw, which ends processing of the
                 // whole file. A missing alias gives null and then ToUpper throws.
-                var xdoc = XDocument.Load(response)
+                var games = XDocument.Load(response)
                     .Descendants("game-schedule") // we don't take the root element
                     .Where(item => (int)item.Element("date").Attribute("year") == DateTime.Today.Year && (int)item.Element("date").Attribute("month") == DateTime.Today.Month && (int)item.Element("date").Attribute("date") == DateTime.Today.Day)
                     .Select(item => new
@@ -203,8 +203,8 @@ namespace StatsBoxscores
                     });
 
 
-                ErrorLog.Log(string.Format("# of NHL games: {0}", xdoc.Count()));
-                foreach (var item in xdoc)
+                ErrorLog.Log(string.Format("# of NHL games: {0}", games.Count()));
+                foreach (var item in games)
                 {
                     Game game = new Game();
                     game.leagueName = "NHL";
@@ -229,7 +229,7 @@ namespace StatsBoxscores
                     AddGame(game, "hockey");
                 }
 
-                if (xdoc.Count() == 0)
+                if (games.Count() == 0)
                     tryprereg = true;
             }
             catch (Exception e)
@@ -245,7 +245,7 @@ namespace StatsBoxscores
                     response.Seek(0, SeekOrigin.Begin);
 
 
-                    var xdoc = XDocument.Load(response)
+                    var games = XDocument.Load(response)
                         .Descendants("game-schedule") // we don't take the root element
                         .Where(item => (int)item.Element("date").Attribute("year") == DateTime.Today.Year && (int)item.Element("date").Attribute("month") == DateTime.Today.Month && (int)item.Element("date").Attribute("date") == DateTime.Today.Day)
                         .Select(item => new
@@ -264,8 +264,8 @@ namespace StatsBoxscores
                         });
 
 
-                    ErrorLog.Log(string.Format("# of preseason NHL games: {0}", xdoc.Count()));
-                    foreach (var item in xdoc)
+                    ErrorLog.Log(string.Format("# of preseason NHL games: {0}", games.Count()));
+                    foreach (var item in games)
                     {
                         Game game = new Game();
                         game.leagueName = "NHL";
@@ -317,7 +317,7 @@ namespace StatsBoxscores
                 response.Seek(0, SeekOrigin.Begin);
 
 
-                var xdoc = XDocument.Load(response)
+                var games = XDocument.Load(response)
                     .Descendants("game-schedule") // we don't take the root element
                     .Where(item => (int)item.Element("date").Attribute("year") == DateTime.Today.Year && (int)item.Element("date").Attribute("month") == DateTime.Today.Month && (int)item.Element("date").Attribute("date") == DateTime.Today.Day)
                     .Select(item => new
@@ -336,8 +336,8 @@ namespace StatsBoxscores
                     });
 
 
-                ErrorLog.Log(string.Format("# of NBA games: {0}", xdoc.Count()));
-                foreach (var item in xdoc)
+                ErrorLog.Log(string.Format("# of NBA games: {0}", games.Count()));
+                foreach (var item in games)
                 {
                     Game game = new Game();
                     game.leagueName = "NBA";
@@ -358,7 +358,7 @@ namespace StatsBoxscores
                     AddGame(game, "basketball");
                 }
 
-                if (xdoc.Count() == 0)
+                if (games.Count() == 0)
                     tryprereg = true;
 
             }
@@ -375,7 +375,7 @@ namespace StatsBoxscores
                     response.Seek(0, SeekOrigin.Begin);
 
 
-                    var xdoc = XDocument.Load(response)
+                    var games = XDocument.Load(response)
                         .Descendants("game-schedule") // we don't take the root element
                         .Where(item => (int)item.Element("date").Attribute("year") == DateTime.Today.Year && (int)item.Element("date").Attribute("month") == DateTime.Today.Month && (int)item.Element("date").Attribute("date") == DateTime.Today.Day)
                         .Select(item => new
@@ -394,8 +394,8 @@ namespace StatsBoxscores
                         });
 
 
-                    ErrorLog.Log(string.Format("# of preseason NBA games: {0}", xdoc.Count()));
-                    foreach (var item in xdoc)
+                    ErrorLog.Log(string.Format("# of preseason NBA games: {0}", games.Count()));
+                    foreach (var item in games)
                     {
                         Game game = new Game();
                         game.leagueName = "NBA";
