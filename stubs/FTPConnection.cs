@@ -1,6 +1,5 @@
 // Stand-in for EnterpriseDT.Net.Ftp, which no registry here serves. It holds only the members
 // that Datafeed calls and hands each of them on to FluentFTP's FtpClient.
-using System;
 using System.IO;
 using FluentFTP;
 
